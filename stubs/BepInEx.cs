@@ -9,15 +9,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -37,8 +33,7 @@ namespace BepInEx.Logging
     public enum LogLevel
     {
         Error,
-        Warning,
-        Info
+        Warning
     }
 
     public class LogEventArgs : EventArgs

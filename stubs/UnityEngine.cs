@@ -61,12 +61,7 @@ namespace UnityEngine
         {
             T component = new T { gameObject = this };
             components.Add(component);
-            MethodInfo start = null;
-            for (Type type = typeof(T); start == null && type != null; type = type.BaseType)
-            {
-                start = type.GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            }
-            start?.Invoke(component, null);
+            typeof(T).GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
             return component;
         }
 
@@ -119,11 +114,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
