@@ -41,11 +41,11 @@ namespace SpectralClawsPardofelisSkin
                 // The manager logs through this plugin's logger. Instance must already be set,
                 // which Start does before calling BeforeStart.
                 _DynamicSkinManager.InstanceLogger = Instance.Logger;
-                MethodInfo AwakeMethodInfo = typeof(SkinDef).GetMethod("Apply");
+                MethodInfo ApplyMethodInfo = typeof(SkinDef).GetMethod("Apply");
                 // The hook wraps SkinDef.Apply so the manager can attach or strip the
                 // modifications registered below whenever any skin is applied to a model.
-                Hook AwakeHook = new Hook(AwakeMethodInfo, new Action<Action<SkinDef, GameObject>, SkinDef, GameObject>(_DynamicSkinManager.SkinDefApply));
-                AwakeHook.Apply();
+                Hook ApplyHook = new Hook(ApplyMethodInfo, new Action<Action<SkinDef, GameObject>, SkinDef, GameObject>(_DynamicSkinManager.SkinDefApply));
+                ApplyHook.Apply();
             }
             internal void AfterStart()
             {
